@@ -15,12 +15,12 @@ namespace clip.share {
   /// </summary>
   public class Auth : Form {
 
-    public const string HOST = "https://service.example";
+    public static readonly string HOST = Properties.Settings.Default.HOST;
     public const string CONSUMER_KEY = "YOUR_CONSUMER_KEY";
     public const string CONSUMER_SECRET = "YOUR_CONSUMER_SECRET";
 
     private const string RETURN_TEMP = "oauth-callback.html";
-    private const string CALLBACK = "https://service.example/oauth-callback.html";
+    private static readonly string CALLBACK = HOST + "/" + RETURN_TEMP;
     private const int INTERNET_OPTION_END_BROWSER_SESSION = 42;
 
     [DllImport("wininet.dll", EntryPoint = "InternetSetOption", SetLastError = true)]
