@@ -1,0 +1,42 @@
+using System;
+using Xunit;
+
+namespace clip.share.Tests {
+  public class AccountTests : AppTest {
+
+    [Fact]
+    public void SignInSavesTokensAndEmailAndEnablesThrowAndCatch() {
+      ClipShareApp app = SignedIn();
+
+      Assert.False(String.IsNullOrEmpty((string)Settings["ACCESS_KEY"]));
+      Assert.False(String.IsNullOrEmpty((string)Settings["ACCESS_KEY_SECRET"]));
+      Assert.Equal(ACCOUNT, Settings["EMAIL"]);
+      Assert.Equal("Sign out " + ACCOUNT, Item(app, "accountMenuItem").Text);
+      Assert.True(Item(app, "throwMenuItem").Enabled);
+      Assert.True(Item(app, "catchMenuItem").Enabled);
+    }
+
+    [Fact]
+    public void SignOutAndClosingTheAuthWindowBeforeTheCallbackClearTheAccount() {
+      ClipShareApp app = SignedIn();
+      Item(app, "accountMenuItem").PerformClick();
+      AssertSignedOut(app);
+
+      app = SignedIn();
+      Auth auth = new Auth();
+      auth.Instance = app;
+      auth.GetRequestToken();
+      auth.Show();
+      auth.Close();
+      AssertSignedOut(app);
+    }
+
+    private static void AssertSignedOut(ClipShareApp app) {
+      Assert.True(String.IsNullOrEmpty((string)Settings["ACCESS_KEY"]));
+      Assert.True(String.IsNullOrEmpty((string)Settings["EMAIL"]));
+      Assert.Equal("Sign in...", Item(app, "accountMenuItem").Text);
+      Assert.False(Item(app, "throwMenuItem").Enabled);
+      Assert.False(Item(app, "catchMenuItem").Enabled);
+    }
+  }
+}
