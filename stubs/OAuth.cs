@@ -32,7 +32,8 @@ namespace OAuth {
 
   /// <summary>
   /// Keeps the consumer, token and request parameters, and signs requests with them. Names other than
-  /// the OAuth ones are request parameters: they are signed but not written into the header.
+  /// the OAuth ones are request parameters: they are signed but not written into the header. Empty OAuth
+  /// values are left out.
   /// </summary>
   public class Manager {
 
@@ -74,9 +75,11 @@ namespace OAuth {
       this["signature_method"] = "HMAC-SHA1";
       this["version"] = "1.0";
 
-      // Every parameter but the secrets is signed, the OAuth ones under their oauth_ names.
+      // Every parameter but the secrets is signed, the OAuth ones under their oauth_ names and only when
+      // set. Request parameters travel in the body or query even when empty, so they are signed as they are.
       List<KeyValuePair<String, String>> signed = parameters
-        .Where(p => !String.IsNullOrEmpty(p.Value) && p.Key != "consumer_secret" && p.Key != "token_secret")
+        .Where(p => p.Key != "consumer_secret" && p.Key != "token_secret")
+        .Where(p => OAUTH_NAMES.Contains(p.Key) ? !String.IsNullOrEmpty(p.Value) : p.Value != null)
         .Select(p => new KeyValuePair<String, String>(UrlEncode(OAUTH_NAMES.Contains(p.Key) ? "oauth_" + p.Key : p.Key), UrlEncode(p.Value)))
         .OrderBy(p => p.Key, StringComparer.Ordinal).ThenBy(p => p.Value, StringComparer.Ordinal)
         .ToList();

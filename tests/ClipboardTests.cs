@@ -15,6 +15,12 @@ namespace clip.share.Tests {
       Item(app, "catchMenuItem").PerformClick();
 
       Assert.Equal("thrown text ü", Clipboard.GetText());
+
+      // An empty clipboard is thrown too, so the text is not caught again.
+      Clipboard.Clear();
+      Item(app, "throwMenuItem").PerformClick();
+      Item(app, "catchMenuItem").PerformClick();
+      Assert.Equal("", Clipboard.GetText());
     }
 
     [Fact]
