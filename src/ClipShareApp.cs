@@ -131,11 +131,11 @@ namespace clip.share {
       apiRequest.ContentType = "application/x-www-form-urlencoded";
       apiRequest.Headers.Add("Authorization", authzHeader);
 
-      Stream postStream = apiRequest.GetRequestStream();
-      postStream.Write(postBodyBytes, 0, postBodyBytes.Length);
-      postStream.Close();
-
       try {
+        Stream postStream = apiRequest.GetRequestStream();
+        postStream.Write(postBodyBytes, 0, postBodyBytes.Length);
+        postStream.Close();
+
         using (HttpWebResponse resp = (HttpWebResponse)apiRequest.GetResponse()) {
           if (resp.StatusCode != HttpStatusCode.OK) {
             WarnProblem(resp);

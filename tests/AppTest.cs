@@ -50,8 +50,10 @@ namespace clip.share.Tests {
     }
 
     public void Dispose() {
-      service.Kill();
-      service.WaitForExit();
+      if (!service.HasExited) {
+        service.Kill();
+        service.WaitForExit();
+      }
     }
 
     protected static MenuItem Item(ClipShareApp app, string name) {

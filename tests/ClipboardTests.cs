@@ -34,6 +34,14 @@ namespace clip.share.Tests {
     }
 
     [Fact]
+    public void ThrowWithTheServiceDownWarnsInsteadOfFailing() {
+      ClipShareApp app = SignedIn();
+      Dispose();
+
+      Item(app, "throwMenuItem").PerformClick();
+    }
+
+    [Fact]
     public void ReviewContentNamesTheKind() {
       ClipShareApp app = new ClipShareApp();
       Func<string, object> kind = content => Call(app, "ReviewContent", content);
