@@ -57,7 +57,11 @@ namespace clip.share.Tests {
     }
 
     protected static MenuItem Item(ClipShareApp app, string name) {
-      return (MenuItem)typeof(ClipShareApp).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app);
+      return (MenuItem)Field(app, name);
+    }
+
+    protected static object Field(ClipShareApp app, string name) {
+      return typeof(ClipShareApp).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app);
     }
 
     protected static object Call(ClipShareApp app, string method, params object[] args) {

@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
@@ -40,6 +41,19 @@ namespace clip.share.Tests {
       Item(app, "launchMenuItem").PerformClick();
       Assert.NotNull(RunValue());
       Assert.True(Item(app, "launchMenuItem").Checked);
+    }
+
+    [Fact]
+    public void ExitEndsTheProgram() {
+      ClipShareApp app = new ClipShareApp();
+      Timer click = new Timer { Interval = 100 };
+      click.Tick += (sender, e) => {
+        click.Stop();
+        ((ContextMenu)Field(app, "trayMenu")).MenuItems[7].PerformClick();
+      };
+      click.Start();
+
+      Application.Run(app);
     }
   }
 }
