@@ -51,17 +51,17 @@ class Service(BaseHTTPRequestHandler):
         return token
 
     def do_GET(self, form=()):
-        path = urlsplit(self.path).path
-        query = parse_qsl(urlsplit(self.path).query, keep_blank_values=True)
+        url = urlsplit(self.path)
+        path, query = url.path, parse_qsl(url.query, keep_blank_values=True)
         if path == "/oauth-callback.html":
             return self.reply(200, "<html><body>clip.share</body></html>", [("Content-Type", "text/html")])
         if path == "/_ah/OAuthAuthorizeToken":
-            token = tokens.get(dict(query).get("oauth_token"))
+            request = dict(query).get("oauth_token")
+            token = tokens.get(request)
             if token is None or token["access"]:
                 return self.reply(401)
             token.update(verifier=secrets.token_urlsafe(8), email=EMAIL)
-            callback = token["callback"] + "?" + urlencode({"oauth_token": dict(query)["oauth_token"],
-                                                            "oauth_verifier": token["verifier"]})
+            callback = token["callback"] + "?" + urlencode({"oauth_token": request, "oauth_verifier": token["verifier"]})
             return self.reply(302, headers=[("Location", callback)])
 
         auth = {k: unquote(v) for k, v in re.findall(r'(\w+)="([^"]*)"', self.headers.get("Authorization", ""))}
