@@ -39,11 +39,12 @@ namespace clip.share {
 
     }
     /// <summary>
-    /// Closing the window, including cancelling before the callback, clears stored tokens through
-    /// SignOut. The success path only hides it.
+    /// Closing the window, by cancelling before the callback or when the access token can't be had,
+    /// clears stored tokens through SignOut. The success path only hides it, and the program's exit
+    /// closing the hidden window keeps them.
     /// </summary>
     private void Auth_FormClosing(Object sender, FormClosingEventArgs e) {
-      if (instance != null) {
+      if (instance != null && e.CloseReason == CloseReason.UserClosing) {
         instance.SignOut();
       }
     }
@@ -115,10 +116,17 @@ namespace clip.share {
             }
 
           } catch (WebException webEx) {
-            String t = new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd();
-            Console.WriteLine(t);
+            if (webEx.Response != null) {
+              using (WebResponse response = webEx.Response)
+              using (StreamReader reader = new StreamReader(response.GetResponseStream())) {
+                String t = reader.ReadToEnd();
+                Console.WriteLine(t);
+              }
+            }
+            Close();
           } catch (Exception ex) {
             Console.WriteLine(ex.ToString());
+            Close();
           }
 
         }

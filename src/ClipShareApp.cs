@@ -235,20 +235,25 @@ namespace clip.share {
 
     private void StartOAuth() {
 
-      // Stays disabled until AdjustMenu runs, either after sign-in succeeds or when closing the
-      // window calls SignOut.
+      // Stays disabled until AdjustMenu runs: after sign-in succeeds, when the service can't give a
+      // request token, or when closing the window calls SignOut.
       accountMenuItem.Text = ACCOUNT_SIGNING_IN;
       accountMenuItem.Enabled = false;
 
       Auth autho = new Auth();
       autho.Instance = this;
-      autho.GetRequestToken();
-      autho.Show();
-      autho.ShowAuthorization();
+      try {
+        autho.GetRequestToken();
+        autho.Show();
+        autho.ShowAuthorization();
+      } catch (Exception ex) {
+        AdjustMenu();
+        WarnProblem(ex);
+      }
     }
 
     public void OAuthAuthorized(String accessKey, String accessKeySecret) {
-      // Tokens are saved before the account check. A non-OK reply clears them again through
+      // Tokens are saved before the account check. A failed check clears them again through
       // SignOut.
       Properties.Settings.Default.ACCESS_KEY = accessKey;
       Properties.Settings.Default.ACCESS_KEY_SECRET = accessKeySecret;
@@ -268,18 +273,23 @@ namespace clip.share {
       apiRequest.AllowWriteStreamBuffering = true;
       apiRequest.Headers.Add("Authorization", authzHeader);
 
-      using (HttpWebResponse resp = (HttpWebResponse)apiRequest.GetResponse()) {
-        if (resp.StatusCode != HttpStatusCode.OK) { // Ahh... didn't work...
-          SignOut();
-          WarnProblem(resp);
-        } else { // ok!
+      try {
+        using (HttpWebResponse resp = (HttpWebResponse)apiRequest.GetResponse()) {
+          if (resp.StatusCode != HttpStatusCode.OK) { // Ahh... didn't work...
+            SignOut();
+            WarnProblem(resp);
+          } else { // ok!
 
-          String email = GetBodyText(resp.GetResponseStream());
-          NoticeInformation("Welcome!", "Signed in as " + email);
-          Properties.Settings.Default.EMAIL = email;
-          Properties.Settings.Default.Save();
-          AdjustMenu();
+            String email = GetBodyText(resp.GetResponseStream());
+            NoticeInformation("Welcome!", "Signed in as " + email);
+            Properties.Settings.Default.EMAIL = email;
+            Properties.Settings.Default.Save();
+            AdjustMenu();
+          }
         }
+      } catch (Exception ex) {
+        SignOut();
+        WarnProblem(ex);
       }
 
     }

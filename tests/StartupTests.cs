@@ -44,8 +44,8 @@ namespace clip.share.Tests {
     }
 
     [Fact]
-    public void ExitEndsTheProgram() {
-      ClipShareApp app = new ClipShareApp();
+    public void ExitEndsTheProgramAndKeepsTheAccount() {
+      ClipShareApp app = SignedIn();
       Timer click = new Timer { Interval = 100 };
       click.Tick += (sender, e) => {
         click.Stop();
@@ -54,6 +54,7 @@ namespace clip.share.Tests {
       click.Start();
 
       Application.Run(app);
+      Assert.Equal(ACCOUNT, Settings["EMAIL"]);
     }
   }
 }
