@@ -191,11 +191,12 @@ namespace clip.share {
       } catch (Exception ex) {
         if (ex is WebException) {
           // No text found message here
-          HttpWebResponse errorResponse = ((WebException)ex).Response as HttpWebResponse;
-          if (errorResponse != null && errorResponse.StatusCode == HttpStatusCode.NotFound) {
-            NoticeInformation("Clipboard empty", "No clipboard item found.");
-          } else {
-            WarnProblem(ex);
+          using (HttpWebResponse errorResponse = ((WebException)ex).Response as HttpWebResponse) {
+            if (errorResponse != null && errorResponse.StatusCode == HttpStatusCode.NotFound) {
+              NoticeInformation("Clipboard empty", "No clipboard item found.");
+            } else {
+              WarnProblem(ex);
+            }
           }
         } else {
           WarnProblem(ex);
@@ -215,12 +216,16 @@ namespace clip.share {
     private void OnLaunchAction(Object sender, EventArgs e) {
 
       if (launchMenuItem.Checked) {
-        LaunchAtStartupRegistryKey.DeleteValue(APP_NAME, false);
+        using (RegistryKey key = LaunchAtStartupRegistryKey) {
+          key.DeleteValue(APP_NAME, false);
+        }
         // The flag is stored on either branch so the first-run default is applied only once.
         SetLaunchAtStartupRegistrySetting();
         launchMenuItem.Checked = false;
       } else {
-        LaunchAtStartupRegistryKey.SetValue(APP_NAME, Application.ExecutablePath.ToString());
+        using (RegistryKey key = LaunchAtStartupRegistryKey) {
+          key.SetValue(APP_NAME, Application.ExecutablePath.ToString());
+        }
         SetLaunchAtStartupRegistrySetting();
         launchMenuItem.Checked = true;
       }
@@ -303,7 +308,10 @@ namespace clip.share {
     }
 
     private void RefreshLaunchMenu() {
-      Object val = LaunchAtStartupRegistryKey.GetValue(APP_NAME);
+      Object val;
+      using (RegistryKey key = LaunchAtStartupRegistryKey) {
+        val = key.GetValue(APP_NAME);
+      }
 
       if (val != null && val is String) {
         launchMenuItem.Checked = true;
@@ -314,7 +322,7 @@ namespace clip.share {
     private RegistryKey LaunchAtStartupRegistryKey {
       get {
         // Entries under the per-user Run key start when this user signs in to Windows. The key is
-        // opened writable on every access.
+        // opened writable on every access, and the caller closes it.
         return Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
       }
     }
