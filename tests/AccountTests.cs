@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -49,8 +48,8 @@ namespace clip.share.Tests {
         if (i == 1) {
           Dispose();
         }
-        typeof(Auth).GetMethod("Web_DocumentCompleted", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(auth, new object[] {
-          null, new WebBrowserDocumentCompletedEventArgs(new Uri(Settings["HOST"] + "/oauth-callback.html?oauth_verifier=refused")) });
+        Call(auth, "Web_DocumentCompleted", null,
+          new WebBrowserDocumentCompletedEventArgs(new Uri(Settings["HOST"] + "/oauth-callback.html?oauth_verifier=refused")));
         AssertSignedOut(app);
       }
 

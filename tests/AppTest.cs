@@ -64,8 +64,8 @@ namespace clip.share.Tests {
       return typeof(ClipShareApp).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app);
     }
 
-    protected static object Call(ClipShareApp app, string method, params object[] args) {
-      return typeof(ClipShareApp).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, args);
+    protected static object Call(Form form, string method, params object[] args) {
+      return form.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
     }
 
     protected static ClipShareApp SignedIn() {
