@@ -87,7 +87,7 @@ namespace clip.share {
         if (pos > 0) {
           // Pairs without exactly one '=' are skipped. The name compares case-insensitively, and a
           // repeated verifier keeps the last value.
-          String[] parameters = (e.Url.AbsoluteUri.Substring(pos + 1)).Split('&');
+          String[] parameters = e.Url.AbsoluteUri.Substring(pos + 1).Split('&');
           foreach (string parameter in parameters) {
             String[] pair = parameter.Split('=');
             if (pair.Length == 2) {

@@ -224,7 +224,7 @@ namespace clip.share {
         launchMenuItem.Checked = false;
       } else {
         using (RegistryKey key = LaunchAtStartupRegistryKey) {
-          key.SetValue(APP_NAME, Application.ExecutablePath.ToString());
+          key.SetValue(APP_NAME, Application.ExecutablePath);
         }
         SetLaunchAtStartupRegistrySetting();
         launchMenuItem.Checked = true;
