@@ -119,8 +119,7 @@ namespace clip.share {
             if (webEx.Response != null) {
               using (WebResponse response = webEx.Response)
               using (StreamReader reader = new StreamReader(response.GetResponseStream())) {
-                String t = reader.ReadToEnd();
-                Console.WriteLine(t);
+                Console.WriteLine(reader.ReadToEnd());
               }
             }
             Close();

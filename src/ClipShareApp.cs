@@ -360,15 +360,12 @@ namespace clip.share {
         if (val == null || String.IsNullOrEmpty(val))
           GenerateSystemHash();
 
-        val = Properties.Settings.Default.OPENUDID;
-        return val;
+        return Properties.Settings.Default.OPENUDID;
       }
     }
 
     public static String GetBodyText(Stream st) {
-      StreamReader tReader = new StreamReader(st);
-      String responseAsText = tReader.ReadToEnd();
-      return responseAsText;
+      return new StreamReader(st).ReadToEnd();
     }
 
     /// <summary>
